@@ -65,6 +65,15 @@ sealed class Session : IDisposable
 
     public static Control Find(Control root, string text) { return All(root).FirstOrDefault(c => c.Text == text); }
 
+    /// <summary>Clicks a button, or a page link as the view shows it.</summary>
+    public static int Click(Control control)
+    {
+        var link = control as LinkLabel;
+        if (link == null) ((Button)control).PerformClick();
+        else typeof(LinkLabel).GetMethod("OnLinkClicked", Members).Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
+        return 0;
+    }
+
     public bool Shows(Control root, string text) { return On(() => All(root).Any(c => c.Text.Contains(text))); }
 
     /// <summary>Waits for the form titled so, types text into its box, clicks the button and returns its message.</summary>
@@ -92,7 +101,7 @@ sealed class Session : IDisposable
 
     public void Dispose()
     {
-        Post(Window.Close);
+        On(() => { foreach (var form in Forms().Reverse()) form.Close(); return 0; });
         Assert.True(ui.Join(30000));
     }
 }
