@@ -123,7 +123,7 @@ namespace Microsoft.Web.WebView2.Core
             script.SetValue("__href", uri).SetValue("__hash", uri.Contains("#") ? uri.Substring(uri.IndexOf('#')) : "");
             script.Execute("var chrome={webview:{postMessage:function(x){__post(JSON.stringify(x));}}},location={href:__href,hash:__hash};");
             page.Controls.Clear();
-            page.Controls.Add(new Label { Text = uri, AutoSize = true, MaximumSize = new System.Drawing.Size(900, 20), ForeColor = System.Drawing.Color.DimGray });
+            page.Controls.Add(new Label { Text = uri, Width = 900, AutoEllipsis = true, ForeColor = System.Drawing.Color.DimGray });
             string text = Regex.Replace(html, "<(script|style|title|button|a)\\b.*?</\\1>", "", RegexOptions.Singleline | RegexOptions.IgnoreCase);
             text = Regex.Replace(Regex.Replace(text, "</?(p|div|h\\d|li|tr|br|table|section)\\b[^>]*>", "\n"), "<[^>]*>", " ");
             text = string.Join("\n", WebUtility.HtmlDecode(text).Split('\n').Select(line => Regex.Replace(line, "\\s+", " ").Trim()).Where(line => line.Length > 0));

@@ -81,7 +81,7 @@ sealed class Session : IDisposable
     {
         Form dialog = null;
         Until(() => (dialog = Forms().FirstOrDefault(f => f.Text == title && f.Visible)) != null, 30);
-        return On(() =>
+        string said = On(() =>
         {
             var all = All(dialog);
             if (text != null)
@@ -89,6 +89,8 @@ sealed class Session : IDisposable
             all.OfType<Button>().First(b => button == null ? new[] { "OK", "Yes", "Open", "Save" }.Contains(b.Text) : b.Text == button).PerformClick();
             return (string)dialog.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(dialog);
         });
+        Until(() => !Forms().Contains(dialog), 30);
+        return said;
     }
 
     public static string Get(string url)

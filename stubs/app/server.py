@@ -29,6 +29,7 @@ function setDigits(d) { digits = d; }
 <button onclick="chrome.webview.postMessage('theme-dark')">الوضع الداكن</button>
 <button onclick="chrome.webview.postMessage('theme-light')">الوضع الفاتح</button>
 <button onclick="chrome.webview.postMessage('recover-account')">استعادة الحساب</button>
+<a href="/">تحديث الدفتر</a>
 <a href="/api/print" target="_blank">صفحة الطباعة</a>
 <a href="/api/backup">حفظ نسخة احتياطية</a>"""
 
