@@ -1,8 +1,8 @@
 /*
- * Stand-ins for RSACng and CertificateRequest, which Mono does not implement: RSACng is an RSA key
- * made by BouncyCastle, and CertificateRequest builds real X.509 v3 certificates
- * with BouncyCastle, signed SHA-256 with PKCS#1 by the issuer's key. Mono cannot attach a private key
- * to an X509Certificate2, so the key of each certificate made here is kept by its thumbprint.
+ * Stand-ins for RSACng and CertificateRequest, which Mono does not implement. BouncyCastle makes the
+ * RSA key and the real X.509 v3 certificates, signed SHA-256 with PKCS#1 by the issuer's key. Mono
+ * cannot attach a private key to an X509Certificate2, so the key of each certificate made here is
+ * kept by its thumbprint.
  */
 using System;
 using System.Collections.Generic;
