@@ -59,7 +59,7 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2
     {
-        readonly FlowLayoutPanel page = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = System.Drawing.Color.White };
+        readonly FlowLayoutPanel page = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = System.Drawing.Color.White, ForeColor = System.Drawing.Color.Black };
         Engine script = new Engine();
 
         internal CoreWebView2(Control view) { view.Controls.Add(page); }
