@@ -65,7 +65,6 @@ class Handler(http.server.BaseHTTPRequestHandler):
         elif path == "/api/print":
             self.reply(page("أمانة · الطباعة", ""), "text/html; charset=utf-8")
         elif path == "/api/backup":
-            connect().close()
             with open(PATH, "rb") as ledger:
                 self.reply(ledger.read(), "application/octet-stream",
                            'attachment; filename="Amana-backup-%s.sqlite3"' % datetime.date.today())
