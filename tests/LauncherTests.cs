@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -50,7 +49,6 @@ public class LauncherTests
     {
         using (var s = new Session())
         {
-            Session.Until(() => s.On(() => s.Field<Label>("status").Text) != "");
             Assert.StartsWith("الدفتر يعمل", s.On(() => s.Field<Label>("status").Text));
             Assert.Contains("\"amana\"", Session.Get(Ledger + "health"));
             Assert.Equal("\"" + Ledger + "\"", s.Script("location.href"));
@@ -66,7 +64,7 @@ public class LauncherTests
         taken.Start();
         try
         {
-            using (var s = new Session())
+            using (var s = new Session(started: false))
             {
                 Assert.StartsWith("تعذر تشغيل الدفتر", s.Answer("أمانة"));
                 Assert.Equal("تعذّر التشغيل", s.On(() => s.Field<Label>("status").Text));
@@ -91,7 +89,6 @@ public class LauncherTests
     {
         using (var s = new Session())
         {
-            Session.Until(() => s.On(() => s.Field<Label>("status").Text) != "");
             s.On(() => { ((Button)Session.Find(s.Window, "دليل الاستخدام")).PerformClick(); return 0; });
             Form guide = s.On(() => Application.OpenForms.Cast<Form>().First(f => f.Text == "دليل أمانة"));
             Assert.True(s.Shows(guide, "شهادة الثقة"));

@@ -7,17 +7,10 @@ using Xunit;
 /// <summary>What the ledger page asks of the window through the view.</summary>
 public class PageTests
 {
-    static Session Running()
-    {
-        var s = new Session();
-        Session.Until(() => s.On(() => s.Field<Label>("status").Text) != "");
-        return s;
-    }
-
     [Fact]
     public void ThemeMessagesRecolourBothFormsFromTheLedgerOnly()
     {
-        using (var s = Running())
+        using (var s = new Session())
         {
             var settings = s.Field<Form>("settings");
             Color window = s.On(() => s.Window.BackColor), form = s.On(() => settings.BackColor);
@@ -35,7 +28,7 @@ public class PageTests
     [Fact]
     public void RecoveryOpensTheResetScreenForAnActiveLoginOnly()
     {
-        using (var s = Running())
+        using (var s = new Session())
         {
             s.Post(() => s.Script("chrome.webview.postMessage('recover-account')"));
             s.Answer("استعادة كلمة المرور", "nobody");
@@ -50,7 +43,7 @@ public class PageTests
     [Fact]
     public void ViewStaysInTheLedgerOpensPrintPagesAndAsksWhereToSave()
     {
-        using (var s = Running())
+        using (var s = new Session())
         {
             var view = s.Field<Microsoft.Web.WebView2.WinForms.WebView2>("ledgerView");
             s.On(() => { view.CoreWebView2.Navigate("http://127.0.0.1:1/"); return 0; });

@@ -22,13 +22,15 @@ sealed class Session : IDisposable
     public Form Window;
     readonly Thread ui;
 
-    public Session()
+    /// <summary>Unless told otherwise, waits until the window has started the ledger.</summary>
+    public Session(bool started = true)
     {
         Environment.SetEnvironmentVariable("AMANA_DATA", Data);
         ui = new Thread(() => Static("Main", new object[] { new string[0] }));
         ui.SetApartmentState(ApartmentState.STA);
         ui.Start();
         Until(() => (Window = Forms().FirstOrDefault(f => f.GetType() == Launcher)) != null);
+        if (started) Until(() => On(() => Field<Label>("status").Text) != "");
     }
 
     public static string Folder()

@@ -14,7 +14,6 @@ public class SettingsTests
     {
         using (var s = new Session())
         {
-            Session.Until(() => s.On(() => s.Field<Label>("status").Text) != "");
             var found = (string[])Session.Static("Addresses");
             s.Post(() => s.Field<CheckBox>("enable").Checked = true);
             if (found.Length == 0)
@@ -53,7 +52,6 @@ public class SettingsTests
     {
         using (var s = new Session())
         {
-            Session.Until(() => s.On(() => s.Field<Label>("status").Text) != "");
             Show(s);
             var numbers = s.Field<ComboBox>("numbers");
             Assert.Equal(0, s.On(() => numbers.SelectedIndex));
@@ -76,7 +74,6 @@ public class SettingsTests
     {
         using (var s = new Session())
         {
-            Session.Until(() => s.On(() => s.Field<Label>("status").Text) != "");
             string backup = Path.Combine(Session.Folder(), "Amana-backup.sqlite3"), other = Path.Combine(Session.Folder(), "other.sqlite3"), ledger = Path.Combine(s.Data, "ledger.sqlite3");
             new System.Net.WebClient { Proxy = null }.DownloadFile("http://127.0.0.1:8765/api/backup", backup);
             File.WriteAllText(other, "no ledger");
