@@ -78,7 +78,10 @@ sealed class Session : IDisposable
 
     public bool Shows(Control root, string text) { return On(() => All(root).Any(c => c.Text.Contains(text))); }
 
-    /// <summary>Waits for the form titled so, types text into its box, clicks the button and returns its message.</summary>
+    /// <summary>
+    /// Waits for the form titled so, types text into its box, clicks the button and returns its message
+    /// once the dialog's own message loop has ended (Mono leaves that loop only when it sees a later message).
+    /// </summary>
     public string Answer(string title, string text = null, string button = null)
     {
         Form dialog = null;
@@ -91,7 +94,7 @@ sealed class Session : IDisposable
             all.OfType<Button>().First(b => button == null ? new[] { "OK", "Yes", "Open", "Save" }.Contains(b.Text) : b.Text == button).PerformClick();
             return (string)dialog.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(dialog);
         });
-        Until(() => !Forms().Contains(dialog), 30);
+        Until(() => !Forms().Contains(dialog) && !dialog.IsHandleCreated, 30);
         return said;
     }
 
