@@ -89,8 +89,8 @@ public class LauncherTests
     {
         using (var s = new Session())
         {
-            s.On(() => { ((Button)Session.Find(s.Window, "دليل الاستخدام")).PerformClick(); return 0; });
-            Form guide = s.On(() => Application.OpenForms.Cast<Form>().First(f => f.Text == "دليل أمانة"));
+            s.On(() => Session.Click(Session.Find(s.Window, "دليل الاستخدام")));
+            Form guide = s.On(() => Session.Forms().First(f => f.Text == "دليل أمانة"));
             Assert.True(s.Shows(guide, "شهادة الثقة"));
         }
     }
@@ -100,7 +100,7 @@ public class LauncherTests
     {
         using (var s = new Session())
         {
-            s.Post(() => ((Button)Session.Find(s.Window, "إعدادات الحاسوب والهاتف")).PerformClick());
+            s.Post(() => Session.Click(Session.Find(s.Window, "إعدادات الحاسوب والهاتف")));
             Assert.Equal("أكمل تفعيل أمانة على هذا الحاسوب أولاً.", s.Answer("تفعيل أمانة"));
             Assert.False(s.On(() => s.Field<Form>("settings").Visible));
         }

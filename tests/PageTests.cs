@@ -50,7 +50,7 @@ public class PageTests
             Assert.Equal("\"http://127.0.0.1:8765/\"", s.Script("location.href"));
             s.On(() => Session.Click(Session.Find(view, "صفحة الطباعة")));
             Form print = null;
-            Session.Until(() => (print = s.On(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "أمانة · الطباعة"))) != null);
+            Session.Until(() => (print = s.On(() => Session.Forms().FirstOrDefault(f => f.Text == "أمانة · الطباعة"))) != null);
             Assert.True(s.Shows(print, "admin"));
             string saved = Path.Combine(Session.Folder(), "backup.sqlite3");
             s.Post(() => Session.Click(Session.Find(view, "حفظ نسخة احتياطية")));

@@ -48,7 +48,7 @@ sealed class Session : IDisposable
             Assert.True(DateTime.Now < end, "timed out");
     }
 
-    static Form[] Forms() { return Application.OpenForms.Cast<Form>().ToArray(); }
+    public static Form[] Forms() { return Application.OpenForms.Cast<Form>().ToArray(); }
 
     public T On<T>(Func<T> action) { return (T)Window.Invoke(action); }
 

@@ -35,7 +35,7 @@ public class SettingsTests
             s.Call("DisplayLinks", new object[] { new[] { "10.0.0.7" } });
             Assert.Equal("https://10.0.0.7:8766", s.On(() => s.Field<ComboBox>("urls").SelectedItem));
             Assert.NotNull(s.On(() => s.Field<PictureBox>("qr").Image));
-            s.On(() => { s.Field<Button>("network").PerformClick(); return 0; });
+            s.On(() => Session.Click(s.Field<Button>("network")));
             Assert.Equal("https://10.0.0.7:8766", s.On(() => Clipboard.GetText()));
             string saved = Path.Combine(Session.Folder(), "Amana-CA.cer");
             s.Post(() => s.Field<Button>("cert").PerformClick());
@@ -103,7 +103,7 @@ public class SettingsTests
         {
             var settings = s.Field<Form>("settings");
             Show(s);
-            s.On(() => { ((Button)Session.Find(settings, "العودة إلى الدفتر")).PerformClick(); return 0; });
+            s.On(() => Session.Click(Session.Find(settings, "العودة إلى الدفتر")));
             Assert.False(s.On(() => settings.Visible));
             Show(s);
             s.On(() => { settings.Close(); return 0; });

@@ -76,16 +76,14 @@ class Handler(http.server.BaseHTTPRequestHandler):
 
 def main():
     connect().close()
-    servers = [http.server.ThreadingHTTPServer(("127.0.0.1", 8765), Handler)]
+    local = http.server.ThreadingHTTPServer(("127.0.0.1", 8765), Handler)
     if "--lan" in sys.argv:
         secure = http.server.ThreadingHTTPServer(("", 8766), Handler)
         context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
         context.load_cert_chain(os.path.join(DATA, "server.crt"), os.path.join(DATA, "server.key"))
         secure.socket = context.wrap_socket(secure.socket, server_side=True)
-        servers.append(secure)
-    for server in servers[1:]:
-        threading.Thread(target=server.serve_forever, daemon=True).start()
-    servers[0].serve_forever()
+        threading.Thread(target=secure.serve_forever, daemon=True).start()
+    local.serve_forever()
 
 
 if __name__ == "__main__":
