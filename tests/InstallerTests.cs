@@ -9,7 +9,7 @@ using Xunit;
 public class InstallerTests
 {
     static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
-    static readonly string Installer = Path.Combine(Root, "002_part/bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48/Installer.exe");
+    static readonly string Installer = Path.Combine(Root, "Installer/bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48/Installer.exe");
 
     static Process Start(string home, string path)
     {
