@@ -35,7 +35,7 @@ public class SettingsTests
             s.Call("DisplayLinks", new object[] { new[] { "10.0.0.7" } });
             Assert.Equal("https://10.0.0.7:8766", s.On(() => s.Field<ComboBox>("urls").SelectedItem));
             Assert.NotNull(s.On(() => s.Field<PictureBox>("qr").Image));
-            s.On(() => Session.Click(s.Field<Button>("network")));
+            s.On(() => Session.Click(s.Field<Button>("copyLink")));
             Assert.Equal("https://10.0.0.7:8766", s.On(() => Clipboard.GetText()));
             string saved = Path.Combine(Session.Folder(), "Amana-CA.cer");
             s.Post(() => s.Field<Button>("cert").PerformClick());
