@@ -81,7 +81,7 @@ namespace Microsoft.Web.WebView2.Core
         {
             if (!Starting(uri)) return;
             if (!uri.StartsWith("http:") && !uri.StartsWith("https:")) { Show(uri, ""); return; }
-            var request = (HttpWebRequest)WebRequest.Create(uri);
+            var request = WebRequest.Create(uri);
             request.Proxy = null;
             try
             {

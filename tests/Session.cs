@@ -17,7 +17,7 @@ using Xunit;
 sealed class Session : IDisposable
 {
     public static readonly Type Launcher = Type.GetType("Launcher, Launcher", true);
-    const BindingFlags Members = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+    public const BindingFlags Members = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
     public readonly string Data = Folder();
     public Form Window;
     readonly Thread ui;
@@ -100,7 +100,7 @@ sealed class Session : IDisposable
 
     public static string Get(string url)
     {
-        var request = (HttpWebRequest)WebRequest.Create(url);
+        var request = WebRequest.Create(url);
         request.Proxy = null;
         using (var response = request.GetResponse())
         using (var reader = new StreamReader(response.GetResponseStream())) return reader.ReadToEnd();

@@ -58,7 +58,7 @@ public class SettingsTests
             s.On(() =>
             {
                 numbers.SelectedIndex = 1;
-                typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(numbers, new object[] { EventArgs.Empty });
+                typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", Session.Members).Invoke(numbers, new object[] { EventArgs.Empty });
                 s.Field<Form>("settings").Hide();
                 numbers.SelectedIndex = 0;
                 return 0;
